@@ -16,7 +16,7 @@ public sealed class PlatformData
 public sealed class PublicCatalog
 {
     public PublicClientSettings Settings { get; set; } = new();
-    public List<PublicGame> Games { get; set; } = new();
+    public List<GameEntry> Games { get; set; } = new();
     public DateTime UpdatedAt { get; set; }
 }
 

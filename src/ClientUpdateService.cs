@@ -44,14 +44,19 @@ public static class ClientUpdateService
     public static string CurrentVersion => Current.ToString(3);
 
     /// <summary>
-    /// Always reports no update and leaves every URL and hash empty, so CanUpdateOnline is false
-    /// for its result.
+    /// Asks the backend for the newest release; an update is available only when its version
+    /// parses and is newer than the running one. The links, hashes and notes are passed on as
+    /// given, with missing incremental fields as empty strings.
     /// </summary>
-    public static Task<ClientUpdateResult> CheckAsync(CancellationToken cancellationToken = default)
+    public static async Task<ClientUpdateResult> CheckAsync(CancellationToken cancellationToken = default)
     {
-        cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(new ClientUpdateResult(false, CurrentVersion, string.Empty, string.Empty,
-            string.Empty, string.Empty, string.Empty, string.Empty));
+        var info = await BackendApi.Client.GetFromJsonAsync<ClientUpdateInfo>(
+            "api/client/update", new JsonSerializerOptions(JsonSerializerDefaults.Web), cancellationToken)
+            ?? throw new InvalidOperationException("更新服务器返回了无效数据。");
+        var available = TryParseVersion(info.LatestVersion, out var latest) && latest > Current;
+        return new ClientUpdateResult(available, info.LatestVersion, info.PackageUrl, info.PackageSha256,
+            info.DownloadUrl, info.ReleaseNotes, info.IncrementalPackageUrl ?? string.Empty,
+            info.IncrementalPackageSha256 ?? string.Empty);
     }
 
     public static bool CanUpdateOnline(ClientUpdateResult update)
@@ -371,7 +376,7 @@ public static class ClientUpdateService
         }
     }
 
-    private static async Task DownloadPackageAsync(Uri uri, string destination, string packageType, IProgress<ClientUpdateProgress>? progress, CancellationToken cancellationToken)
+    internal static async Task DownloadPackageAsync(Uri uri, string destination, string packageType, IProgress<ClientUpdateProgress>? progress, CancellationToken cancellationToken)
     {
         // ResponseHeadersRead lets the size check run before the body is buffered.
         using var response = await DownloadClient.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
@@ -428,7 +433,7 @@ public static class ClientUpdateService
             packageType));
     }
 
-    private static async Task<bool> HasExpectedHashAsync(string path, string expected, CancellationToken cancellationToken)
+    internal static async Task<bool> HasExpectedHashAsync(string path, string expected, CancellationToken cancellationToken)
     {
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         using var sha256 = SHA256.Create();
@@ -438,7 +443,7 @@ public static class ClientUpdateService
         return actual.Equals(NormalizeSha256(expected), StringComparison.OrdinalIgnoreCase);
     }
 
-    private static void ExtractPackageSafely(string archivePath, string destination)
+    internal static void ExtractPackageSafely(string archivePath, string destination)
     {
         Directory.CreateDirectory(destination);
         // The trailing separator makes the prefix check reject a sibling such as "package2" for a
@@ -550,7 +555,7 @@ public static class ClientUpdateService
     /// <summary>
     /// Only absolute http or https URIs are accepted; on failure uri is always null.
     /// </summary>
-    private static bool TryGetHttpUri(string? value, out Uri? uri)
+    internal static bool TryGetHttpUri(string? value, out Uri? uri)
     {
         var parsed = Uri.TryCreate(value, UriKind.Absolute, out uri) &&
             uri.Scheme is "http" or "https";

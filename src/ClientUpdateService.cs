@@ -50,8 +50,7 @@ public static class ClientUpdateService
     /// </summary>
     public static async Task<ClientUpdateResult> CheckAsync(CancellationToken cancellationToken = default)
     {
-        var info = await BackendApi.Client.GetFromJsonAsync<ClientUpdateInfo>(
-            "api/client/update", new JsonSerializerOptions(JsonSerializerDefaults.Web), cancellationToken)
+        var info = await BackendApi.Client.GetFromJsonAsync<ClientUpdateInfo>("api/client/update", cancellationToken)
             ?? throw new InvalidOperationException("更新服务器返回了无效数据。");
         var available = TryParseVersion(info.LatestVersion, out var latest) && latest > Current;
         return new ClientUpdateResult(available, info.LatestVersion, info.PackageUrl, info.PackageSha256,

@@ -22,7 +22,6 @@ namespace Jalnetia.Network.LegendPlatform
     public static class PlatformDataStore
     {
         private static readonly JsonSerializerOptions FileOptions = new() { WriteIndented = true };
-        private static readonly JsonSerializerOptions WebOptions = new(JsonSerializerDefaults.Web);
 
         internal static string DataFile => Path.Combine(AppContext.BaseDirectory, "Data", "platform-data.json");
 
@@ -69,7 +68,7 @@ namespace Jalnetia.Network.LegendPlatform
             PublicCatalog? catalog;
             try
             {
-                catalog = await BackendApi.Client.GetFromJsonAsync<PublicCatalog>("api/client/catalog", WebOptions);
+                catalog = await BackendApi.Client.GetFromJsonAsync<PublicCatalog>("api/client/catalog");
             }
             catch (HttpRequestException) { return false; }
             catch (TaskCanceledException) { return false; }

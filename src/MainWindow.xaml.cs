@@ -446,7 +446,15 @@ public sealed class CoverImageConverter : IValueConverter
         var cached = RemoteImageCache.GetCachedPath(url);
         if (cached is null)
             RemoteImageCache.QueueDownload(url);
-        return new BitmapImage(cached is null ? uri : new Uri(cached));
+        try
+        {
+            return new BitmapImage(cached is null ? uri : new Uri(cached));
+        }
+        catch (NotSupportedException)
+        {
+            // A cached file that is not an image shows no cover.
+            return null;
+        }
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

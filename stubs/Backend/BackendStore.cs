@@ -263,18 +263,7 @@ public sealed class BackendStore
         {
             var account = Authenticate(token);
             account.Bindings.RemoveAll(binding => binding.TransferStatus == "pending");
-            return account.Bindings.Select(binding => new
-            {
-                id = binding.Id,
-                gameKey = binding.GameKey,
-                gameDisplayName = binding.GameDisplayName,
-                gameAccountMasked = binding.GameAccountMasked,
-                primaryCharacter = binding.PrimaryCharacter,
-                boundAt = binding.BoundAt,
-                transferStatus = binding.TransferStatus,
-                transferRequestedAt = binding.TransferRequestedAt,
-                transferMessage = (string?)null
-            }).ToList();
+            return account.Bindings.ToList();
         }
     }
 

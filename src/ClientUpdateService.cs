@@ -155,6 +155,11 @@ public static class ClientUpdateService
                 // so the updater's wait on this PID can finish.
                 return;
             }
+            catch (OperationCanceledException)
+            {
+                try { Directory.Delete(updateRoot, recursive: true); } catch { }
+                throw;
+            }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 lastFailure = ex;
@@ -172,6 +177,7 @@ public static class ClientUpdateService
 
         // Reached only after every candidate failed; the last error is kept as the inner
         // exception.
+        try { Directory.Delete(updateRoot, recursive: true); } catch { }
         throw new InvalidOperationException("增量包和完整包均无法完成更新。", lastFailure);
     }
 

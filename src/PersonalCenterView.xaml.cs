@@ -29,6 +29,7 @@ public partial class PersonalCenterView : UserControl
     private bool _bindingBusy;
     private bool _bindingLoaded;
     private int _bindingStatusPollCountdown;
+    private bool _bindingPollPaused;
     private GameBindingInfo? _currentBinding;
     /// <summary>
     /// Display order of the tier comparison cards. Each Key must match a value returned by
@@ -104,7 +105,8 @@ public partial class PersonalCenterView : UserControl
 
     /// <summary>
     /// Unloaded stops both timers, so the countdown is restarted here each time the view is shown
-    /// again. It is restarted only while expiry is still in the future.
+    /// again. It is restarted only while expiry is still in the future, and the binding poll only
+    /// if it was running when the view was unloaded.
     /// </summary>
     private void PersonalCenterView_Loaded(object sender, RoutedEventArgs e)
     {
@@ -114,10 +116,15 @@ public partial class PersonalCenterView : UserControl
         {
             _monthlyCountdownTimer.Start();
         }
+        if (_bindingPollPaused)
+        {
+            _bindingStatusTimer.Start();
+        }
     }
 
     private void PersonalCenterView_Unloaded(object sender, RoutedEventArgs e)
     {
+        _bindingPollPaused = _bindingStatusTimer.IsEnabled;
         _monthlyCountdownTimer.Stop();
         _bindingStatusTimer.Stop();
     }

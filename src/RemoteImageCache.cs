@@ -75,7 +75,12 @@ internal static class RemoteImageCache
         StartCleanupOnce();
         // GetOrAdd may run the factory more than once under a race, but DownloadAsync exits early
         // once the file exists and each attempt writes to its own temporary file.
-        PendingDownloads.GetOrAdd(url, CacheAndReleaseAsync);
+        var download = PendingDownloads.GetOrAdd(url, CacheAndReleaseAsync);
+        // A download that finished inside GetOrAdd released its entry before it was stored.
+        if (download.IsCompleted)
+        {
+            PendingDownloads.TryRemove(new KeyValuePair<string, Task>(url, download));
+        }
     }
 
     private static async Task CacheAndReleaseAsync(string url)
